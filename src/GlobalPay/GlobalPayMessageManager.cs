@@ -39,11 +39,11 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay
     {
         private const string PayTransaction = "00";
         /// <summary>
-        /// ReversalTransaction and CloseSessionTransaction share the code "10". Only the fields
-        /// sent with them tell them apart.
+        /// ReversalTransaction undoes one sale; CloseSessionTransaction is the totals request that
+        /// closes the terminal's day.
         /// </summary>
         private const string ReversalTransaction = "10";
-        private const string CloseSessionTransaction = "10";
+        private const string CloseSessionTransaction = "60";
         private const string CancelTransaction = "21";
         private const string RepeatLastTransaction = "17";
 

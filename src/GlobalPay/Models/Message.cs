@@ -208,6 +208,8 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay.Models
             message.Header.TerminalId = System.Text.Encoding.GetEncoding(Settings.Default.encoding).GetString(tempData.Take(8).ToArray());
 
             // The first piece is the header text, which is stored too, keyed by its first char.
+            // Each value is read back without the JSON escapes added above, so CR LF, quotes and
+            // backslashes arrive as the terminal sent them.
             for (var i = 0; i < str.Count; i++)
             {
                 // When a key repeats, the first value is kept and the later ones are only logged.
@@ -217,7 +219,7 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay.Models
                 }
                 else
                 {
-                    message.Body.Fields.Add(str[i][0], str[i].Substring(1));
+                    message.Body.Fields.Add(str[i][0], System.Text.RegularExpressions.Regex.Unescape(str[i].Substring(1)));
                 }
             }
 
