@@ -22,9 +22,9 @@ namespace Resto.Front.Api.GlobalPayEU.Tests
         [Fact]
         public void GetBytesWritesTheHeaderTheBodyLengthInHexAndTheBodysCrc()
         {
-            var message = new Message(Time, new Dictionary<char, string> { { 'T', "17" }, { 'X', "ID" } });
+            var message = new Message(Time, new Dictionary<char, string> { { 'T', "17" }, { 'X', "ECR-01" } });
 
-            Assert.Equal("\u0002B001        261213170509" + "0000" + "0008" + "1AAA" + "\u001cT17\u001cXID\u0003", Latin2.GetString(message.GetBytes()));
+            Assert.Equal("\u0002B001        261213170509" + "0000" + "000C" + "1A45" + "\u001cT17\u001cXECR-01\u0003", Latin2.GetString(message.GetBytes()));
         }
 
         [Fact]
