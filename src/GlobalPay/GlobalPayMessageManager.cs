@@ -206,10 +206,9 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay
                     {
                         while (serialPort.BytesToRead > 0)
                         {
-                            // ReadByte takes one byte out of the stream before Read, and that byte
-                            // is never added to the response.
-                            count = serialPort.ReadByte();
-                            count = serialPort.Read(bytesReceived, 0, bytesReceived.Length);
+                            // Each read lands after the bytes already read in this pass, so
+                            // nothing of the frame is dropped or overwritten.
+                            count += serialPort.Read(bytesReceived, count, bytesReceived.Length - count);
                         }
                     }
 
