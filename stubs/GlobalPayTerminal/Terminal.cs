@@ -58,25 +58,11 @@ namespace GlobalPayTerminal
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
-        public void Stop()
-        {
-            listener.Stop();
-        }
-
         private void Serve()
         {
             while (true)
             {
-                TcpClient client;
-                try
-                {
-                    client = listener.AcceptTcpClient();
-                }
-                catch (SocketException)
-                {
-                    return;
-                }
-                using (client)
+                using (var client = listener.AcceptTcpClient())
                 {
                     try
                     {
@@ -137,7 +123,7 @@ namespace GlobalPayTerminal
                 reply['R'] = "100";
             else if (mandatory.Any(tag => !fields.ContainsKey(tag)))
                 reply['R'] = "200";
-            else if (mandatory.Contains('B') && !(long.TryParse(fields['B'], NumberStyles.None, CultureInfo.InvariantCulture, out amount) && amount > 0))
+            else if (mandatory.Contains('B') && !(long.TryParse(fields['B'], NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out amount) && amount > 0))
             {
                 reply['R'] = "110";
                 if (transaction == "00")
