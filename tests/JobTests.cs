@@ -15,8 +15,6 @@ namespace Resto.Front.Api.GlobalPayEU.Tests
     /// </summary>
     public class JobTests : PluginHost
     {
-        private static readonly string NewLine = Environment.NewLine;
-
         [Fact]
         public void StartRegistersThePaymentSystemTheSessionClosingAndTwoButtonsAndDisposeReleasesThem()
         {
@@ -91,9 +89,7 @@ namespace Resto.Front.Api.GlobalPayEU.Tests
 
             Assert.Matches(@"SALES +1 +2\.00", CloseDay());
 
-            var printed = Slips.ToString().Length;
-            Operations.PluginMenuButtons[0].Callback((null, Printer));
-            Assert.Matches(@"SALES +0 +0\.00", Slips.ToString().Substring(printed));
+            Assert.Matches(@"SALES +0 +0\.00", Printed(() => Operations.PluginMenuButtons[0].Callback((null, Printer))));
         }
 
         [Fact]

@@ -15,8 +15,6 @@ namespace Resto.Front.Api.GlobalPayEU.Tests
     /// </summary>
     public class PaymentRuleTests : PluginHost
     {
-        private static readonly string NewLine = Environment.NewLine;
-
         [Fact]
         public void ADeclinedSalePrintsItsSlipFailsWithTheTerminalsTextAndSavesNothing()
         {

@@ -16,6 +16,7 @@ namespace Resto.Front.Api.GlobalPayEU.Tests
     public abstract class PluginHost : IDisposable
     {
         protected static readonly GlobalPayTerminal.Terminal Terminal = StartTerminal();
+        protected static readonly string NewLine = Environment.NewLine;
 
         protected readonly OperationService Operations = new OperationService();
         protected readonly NotificationService Notifications = new NotificationService();
@@ -76,8 +77,13 @@ namespace Resto.Front.Api.GlobalPayEU.Tests
         /// </summary>
         protected string CloseDay()
         {
+            return Printed(() => Notifications.CafeSessionClosingSubject.OnNext((Printer, null)));
+        }
+
+        protected string Printed(Action step)
+        {
             var before = Slips.ToString().Length;
-            Notifications.CafeSessionClosingSubject.OnNext((Printer, null));
+            step();
             return Slips.ToString().Substring(before);
         }
 
