@@ -90,7 +90,8 @@ namespace GlobalPayTerminal
                 fields[(char)field[0]] = Text.GetString(field, 1, field.Length - 1);
             fields.TryGetValue('T', out var transaction);
 
-            var reply = transaction == "17" ? LastTransaction() : Answer(transaction, fields, Text.GetString(request, 33, 4), Checksum(body));
+            var crcMatches = string.Equals(Text.GetString(request, 33, 4), Checksum(body), StringComparison.OrdinalIgnoreCase);
+            var reply = transaction == "17" && crcMatches ? LastTransaction() : Answer(transaction, fields, crcMatches);
             if (transaction != "17")
             {
                 lastTransaction = transaction;
@@ -111,11 +112,11 @@ namespace GlobalPayTerminal
                 Log.WriteLine("terminal <- " + Show(ReadFrame(stream) ?? new byte[0]));
         }
 
-        private Dictionary<char, string> Answer(string transaction, Dictionary<char, string> fields, string crc, string checksum)
+        private Dictionary<char, string> Answer(string transaction, Dictionary<char, string> fields, bool crcMatches)
         {
             var reply = new Dictionary<char, string> { { 'T', transaction ?? "" }, { 'R', "000" } };
             long amount = 0;
-            if (!string.Equals(crc, checksum, StringComparison.OrdinalIgnoreCase))
+            if (!crcMatches)
                 reply['R'] = "106";
             else if (transaction == null)
                 reply['R'] = "200";
