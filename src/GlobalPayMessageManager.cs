@@ -104,8 +104,8 @@ namespace Resto.Front.Api.GlobalPayEU {
 
                 DateTime start = DateTime.Now;
                 List<Byte> list = new List<Byte>();
-                // Polling loop: socket.Receive blocks, while the serial branch spins without
-                // sleeping until bytes arrive.
+                // Polling loop: the socket is checked for an answer a second at a time, while the
+                // serial branch spins without sleeping until bytes arrive.
                 while (DateTime.Now.Subtract(start).TotalMinutes < 3) {
                     // A frame ends with ETX; partial reads accumulate in list until the last byte
                     // is ETX.
@@ -113,14 +113,15 @@ namespace Resto.Front.Api.GlobalPayEU {
                     Byte[] buffer = new Byte[10000];
                     Int32 bytesRead = 0;
                     if (Settings.Default.ethernet) {
+                        if (!socket.Poll(1000000, SelectMode.SelectRead)) continue;
                         bytesRead = socket.Receive(buffer);
+                        // Nothing read means the terminal closed the connection: no answer can come.
+                        if (bytesRead == 0) break;
                     } else {
                         while (port.BytesToRead > 0) {
-                            // ReadByte consumes one byte that is not added to buffer, and the
-                            // following Read overwrites bytesRead, so only the last Read in the
-                            // inner loop reaches list.
-                            bytesRead = port.ReadByte();
-                            bytesRead = port.Read(buffer, 0, buffer.Length);
+                            // Each read lands after the bytes already read in this pass, so
+                            // nothing of the reply is dropped or overwritten.
+                            bytesRead += port.Read(buffer, bytesRead, buffer.Length - bytesRead);
                         }
                     }
 
@@ -197,7 +198,8 @@ namespace Resto.Front.Api.GlobalPayEU {
                         }
                     }
                 }
-                // Reached only when no acceptable reply arrived within three minutes.
+                // Reached when no acceptable reply arrived within three minutes, or the terminal
+                // closed the connection without one.
                 PluginContext.Log.Info("Timeout");
                 out_fields = null;
                 tid = null;

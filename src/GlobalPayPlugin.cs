@@ -95,8 +95,8 @@ namespace Resto.Front.Api.GlobalPayEU
             try
             {
                 var si = new ProcessStartInfo(Resto.Front.Api.GlobalPayEU.Properties.Settings.Default.button_process);
-                var proc1 = new Process { StartInfo = si };
-                proc1.Start();
+                using (var proc1 = new Process { StartInfo = si })
+                    proc1.Start();
             }
             catch (Exception exc)
             {

@@ -119,7 +119,8 @@ namespace Resto.Front.Api.GlobalPayEU
         public static Message FromBytes(Byte[] data) {
             Message result = new Message();
             // JSON-escapes the text so STX, ETX and FS become literal escape sequences that can be
-            // split on; each remaining piece begins with its tag character.
+            // split on; each remaining piece begins with its tag character, and its value is read
+            // back without the escapes.
             List<String> tags = JsonConvert.SerializeObject(Encoding.GetEncoding(Settings.Default.encoding).GetString(data.ToArray()))
                 .Replace(@"\u0002", "<STR>")
                 .Replace(@"\u0003", "<STR>")
@@ -143,7 +144,7 @@ namespace Resto.Front.Api.GlobalPayEU
                     PluginContext.Log.Warn($"Function is FromBytes:: Key {tags[i][0]} had added");
                     continue;
                 }
-                result.Body.Fields.Add(tags[i][0], tags[i].Substring(1));
+                result.Body.Fields.Add(tags[i][0], System.Text.RegularExpressions.Regex.Unescape(tags[i].Substring(1)));
             }
             return result;
         }

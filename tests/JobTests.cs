@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -122,12 +123,17 @@ namespace Resto.Front.Api.GlobalPayEU.Tests
             var order = new Order();
             Terminal.LoseReply = true;
 
+            var waited = Stopwatch.StartNew();
             Assert.Equal("Timeout error", Assert.Throws<PaymentActionFailedException>(() => Pay(9.99m, order)).Message);
+            Assert.True(waited.Elapsed < TimeSpan.FromSeconds(1), "the closed connection was waited on until the timeout");
             Assert.Contains($"\"Type\":\"00\",\"TerminalId\":null,\"OrderId\":\"{order.Id}\"", Operations.CustomData["TransactionState"]);
 
-            Pay(9.99m, order);
+            var data = Pay(9.99m, order).GetRollbackData<RollbackData>();
 
             Assert.Equal("null", Operations.CustomData["TransactionState"]);
+            Assert.Contains("AMOUNT 9.99", data.Receipt);
+            Assert.Matches($"^{GlobalPayTerminal.Terminal.TerminalId};[0-9]{{4}};[0-9]{{9}};", data.CancellationData);
+            Assert.NotNull(data.ReversalData);
             Assert.Matches(@"SALES +1 +9\.99", CloseDay());
         }
 

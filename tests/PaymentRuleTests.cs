@@ -1,8 +1,13 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using Resto.Front.Api.Data.Cheques;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.GlobalPayEU.Helpers;
+using Resto.Front.Api.GlobalPayEU.Properties;
 using Resto.Front.Api.Host;
 using Resto.Front.Api.UI;
 using Xunit;
@@ -41,6 +46,41 @@ namespace Resto.Front.Api.GlobalPayEU.Tests
         }
 
         [Fact]
+        public void AnInterruptedSaleDoesNotCountForAReversalOfTheSameOrder()
+        {
+            var order = new Order();
+            var first = Pay(2m, order);
+            Terminal.LoseReply = true;
+            Assert.Throws<PaymentActionFailedException>(() => Pay(1m, order));
+
+            Processor.EmergencyCancelPayment(2m, order.Id, Guid.NewGuid(), Guid.NewGuid(), Operations.PointOfSale, null, Printer, null, first);
+
+            Assert.Matches($"REVERSAL{NewLine}AMOUNT 2.00(.|\n)*APPROVED", Slips.ToString());
+        }
+
+        [Fact]
+        public void ARequestThatTheTerminalNeverAnswersEndsAtTheTimeoutAndIsKept()
+        {
+            var silentTerminal = new TcpListener(IPAddress.Loopback, 0);
+            silentTerminal.Start();
+            var port = Settings.Default.port;
+            Settings.Default["port"] = ((IPEndPoint)silentTerminal.LocalEndpoint).Port;
+            try
+            {
+                var payment = Task.Run(() => Pay(1m));
+
+                Assert.True(SpinWait.SpinUntil(() => payment.IsCompleted, 10000), "the payment still waits for an answer");
+                Assert.Equal("Timeout error", payment.Exception?.InnerException?.Message);
+                Assert.Contains("\"Type\":\"00\"", Operations.CustomData["TransactionState"]);
+            }
+            finally
+            {
+                Settings.Default["port"] = port;
+                silentTerminal.Stop();
+            }
+        }
+
+        [Fact]
         public void AReturnWhoseReversalIsRefusedIsCancelledInstead()
         {
             var context = Pay(12.50m);
@@ -72,6 +112,7 @@ namespace Resto.Front.Api.GlobalPayEU.Tests
         {
             Assert.False(Processor.CanPaySilently(1m, null, Guid.NewGuid(), new PaymentDataContext()));
             Assert.False(Processor.CanPaySilently(1m, null, Guid.NewGuid(), new PaymentDataContext { CustomData = "not json" }));
+            Assert.Throws<PaymentActionFailedException>(() => Processor.PaySilently(1m, new Order(), new PaymentItem { IsExternal = true }, Guid.NewGuid(), Operations.PointOfSale, null, Printer, new PaymentDataContext()));
         }
 
         [Fact]

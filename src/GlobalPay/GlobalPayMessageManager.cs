@@ -59,7 +59,7 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay
 
             // A cancel goes through the recovery path. If an interrupted cancel for the same order
             // is found to have succeeded on the terminal, this returns true with no new request,
-            // and the receipt comes back null.
+            // and the receipt is the one the terminal repeats.
             var isSuccess = ExecuteSafeTransaction(CancelTransaction, orderId, fields, out var outFields, out _,
                 out error_msg);
 
@@ -198,9 +198,12 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay
                     var count = 0;
                     if (Properties.Settings.Default.ethernet)
                     {
-                        // Receive blocks with no timeout set, so a silent terminal can hold this
-                        // call beyond timeOutSeconds.
+                        // Waits for an answer a second at a time, so a silent terminal can't hold
+                        // this call beyond timeOutSeconds.
+                        if (!socket.Poll(1000000, SelectMode.SelectRead)) continue;
                         count = socket.Receive(bytesReceived);
+                        // Nothing read means the terminal closed the connection: no answer can come.
+                        if (count == 0) break;
                     }
                     else
                     {
@@ -337,17 +340,19 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay
         }
 
         /// <summary>
-        /// Queries the terminal's last transaction. transactionSuccess is true only when 'R' parses
-        /// as an integer of 10 or less. A missing or non-numeric 'R' gives false.
+        /// Queries the terminal's last transaction, whose reply the terminal repeats in outFields.
+        /// transactionSuccess is true only when 'R' parses as an integer of 10 or less. A missing or
+        /// non-numeric 'R' gives false.
         /// </summary>
         internal static bool RepeatLastMessage(out string transactionType, out string transactionTime,
-            out bool transactionSuccess, out string error_msg, DateTime operationDateTime)
+            out bool transactionSuccess, out string error_msg, DateTime operationDateTime,
+            out Dictionary<char, string> outFields, out string tid)
         {
             var fields = new Dictionary<char, string>
             {
                 {'T', RepeatLastTransaction}
             };
-            var isSuccess = Send(RepeatLastTransaction, fields, out Dictionary<char, string> outFields, out _,
+            var isSuccess = Send(RepeatLastTransaction, fields, out outFields, out tid,
                 out error_msg, operationDateTime);
 
             if (outFields != null)
@@ -372,10 +377,10 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay
         }
 
         /// <summary>
-        /// Before sending, checks whether a transaction that was interrupted earlier already went
-        /// through. It does, only when type, time and order id all match the terminal's last
-        /// transaction and that transaction succeeded. In that case no new request is sent and
-        /// outFields stays null.
+        /// Before sending, checks whether a transaction of the same type that was interrupted earlier
+        /// already went through. It does, only when type, time and order id all match the terminal's
+        /// last transaction and that transaction succeeded. In that case no new request is sent and
+        /// outFields holds the terminal's repeated reply to that transaction.
         /// </summary>
         internal static bool ExecuteSafeTransaction(string transactionType, string orderId,
             Dictionary<char, string> fields, out Dictionary<char, string> outFields, out string tid,
@@ -395,13 +400,16 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay
             // A failed last-transaction query sends the request again. The query's error_msg is
             // then replaced by the error from Send.
             if (transactionState != null
-                && RepeatLastMessage(out var lastTransactionType, out var lastTransactionTime, out var lastTransactionSuccess, out error_msg, operationDateTime.Value)
+                && transactionState.Type == transactionType
+                && RepeatLastMessage(out var lastTransactionType, out var lastTransactionTime, out var lastTransactionSuccess, out error_msg, operationDateTime.Value, out var lastFields, out var lastTid)
                 && transactionState.Type == lastTransactionType
                 && transactionState.DateTime == lastTransactionTime
                 && transactionState.OrderId == orderId
                 && lastTransactionSuccess)
             {
                 isOperationSuccess = true;
+                outFields = lastFields;
+                tid = lastTid;
                 operationDateTime = DateTime.ParseExact(transactionState.DateTime, "yyMMddHHmmss", CultureInfo.InvariantCulture);
             }
             else

@@ -240,10 +240,10 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPayProcessor
             }
             catch (Exception ex)
             {
-                // Failures other than PaymentActionFailedException are logged and swallowed, so
-                // the silent payment counts as done.
+                // Any other failure, missing custom data among them, fails the silent payment too,
+                // so it never counts as done without a charge.
                 PluginContext.Log.Error("PaySilently :: " + ex.Message, ex);
-                return;
+                throw new PaymentActionFailedException(ex.Message);
             }
             finally
             {

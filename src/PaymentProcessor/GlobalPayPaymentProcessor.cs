@@ -253,7 +253,7 @@ namespace Resto.Front.Api.GlobalPayEU.PaymentProcessor
             try
             {
                 // Silent payment needs custom data on the context; missing or undeserializable
-                // data is reported and logged below, not thrown to the host.
+                // data is logged below and fails the payment.
                 var paymentAdditionalData = context.GetCustomData()?.TryDeserialize<PaymentAdditionalData>();
                 if (paymentAdditionalData == null)
                 {
@@ -277,9 +277,10 @@ namespace Resto.Front.Api.GlobalPayEU.PaymentProcessor
             }
             catch (Exception exception)
             {
-                // Any other failure is only logged, so the host sees the silent payment as
-                // finished without a charge.
+                // Any other failure is logged and fails the silent payment too, so the host never
+                // sees it as finished without a charge.
                 PluginContext.Log.Error("PaySilently :: " + exception.Message, exception);
+                throw new PaymentActionFailedException(exception.Message);
             }
             finally
             {

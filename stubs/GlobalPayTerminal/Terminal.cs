@@ -33,7 +33,8 @@ namespace GlobalPayTerminal
         private readonly TcpListener listener;
         private readonly List<Sale> sales = new List<Sale>();
         private readonly Dictionary<string, (int Count, long Sum)> totals = new Dictionary<string, (int Count, long Sum)>();
-        private string lastTransaction, lastResult, lastTime;
+        private Dictionary<char, string> lastReply;
+        private string lastTime;
 
         public Terminal(int port)
         {
@@ -94,8 +95,7 @@ namespace GlobalPayTerminal
             var reply = transaction == "17" && crcMatches ? LastTransaction() : Answer(transaction, fields, crcMatches);
             if (transaction != "17")
             {
-                lastTransaction = transaction;
-                lastResult = reply['R'];
+                lastReply = reply;
                 lastTime = Text.GetString(request, 13, 12);
             }
             if (transaction == "00" && LoseReply)
@@ -192,9 +192,12 @@ namespace GlobalPayTerminal
             reply['t'] = string.Join("\r\n", report);
         }
 
+        /// <summary>
+        /// Repeats its reply to the last request it handled, with 'n', that request's header time.
+        /// </summary>
         private Dictionary<char, string> LastTransaction()
         {
-            var reply = new Dictionary<char, string> { { 'T', lastTransaction ?? "17" }, { 'R', lastResult ?? "000" } };
+            var reply = new Dictionary<char, string>(lastReply ?? new Dictionary<char, string> { { 'T', "17" }, { 'R', "000" } });
             if (lastTime != null)
                 reply['n'] = lastTime;
             return reply;
