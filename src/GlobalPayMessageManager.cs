@@ -31,12 +31,12 @@ namespace Resto.Front.Api.GlobalPayEU {
                 data.receipt = (out_fields.ContainsKey('t') ? out_fields['t'] : null);
                 // Keeps the last four characters of the 'P' field; Substring throws if the
                 // terminal returns it shorter than four characters.
-                String ats = out_fields.ContainsKey('P') ? out_fields['P'].Substring(out_fields['P'].Length - 4) : "";
-                String pid = out_fields.ContainsKey('i') ? out_fields['i'] : "";
+                String maskedCardNumber = out_fields.ContainsKey('P') ? out_fields['P'].Substring(out_fields['P'].Length - 4) : "";
+                String rrn = out_fields.ContainsKey('i') ? out_fields['i'] : "";
                 data.reversal_data = out_fields.ContainsKey('F') ? out_fields['F'] : null;
-                // Semicolon-separated tuple "tid;ats;pid;yyMMdd", later passed back unchanged as
+                // Semicolon-separated tuple "tid;last4;rrn;yyMMdd", later passed back unchanged as
                 // the 'd' field of Cancel.
-                data.cancellation_data = tid.Trim() + ";" + ats + ";" + pid + ";" + date;
+                data.cancellation_data = tid.Trim() + ";" + maskedCardNumber + ";" + rrn + ";" + date;
             } else {
                 data = null;
             }
@@ -239,11 +239,11 @@ namespace Resto.Front.Api.GlobalPayEU {
         /// <summary>
         /// Сторнирования
         /// </summary>
-        internal static Boolean Reversal(Int32 sum, String rrn, out String receipt, out String error_msg) {
+        internal static Boolean Reversal(Int32 sum, String reversal_data, out String receipt, out String error_msg) {
             Dictionary<Char, String> fields = new Dictionary<Char, String>();
             fields.Add('B', sum.ToString());
             fields.Add('T', "10");
-            fields.Add('F', rrn);
+            fields.Add('F', reversal_data);
             Boolean result = Send("10", fields, out Dictionary<Char, String> out_fields, out String tid, out error_msg);
             if (out_fields != null) {
                 receipt = (out_fields.ContainsKey('t') ? out_fields['t'] : null);

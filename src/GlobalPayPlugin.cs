@@ -88,9 +88,9 @@ namespace Resto.Front.Api.GlobalPayEU
         {
             try
             {
-                var si = new ProcessStartInfo(Resto.Front.Api.GlobalPayEU.Properties.Settings.Default.button_process);
-                using (var proc1 = new Process { StartInfo = si })
-                    proc1.Start();
+                var startInfo = new ProcessStartInfo(Resto.Front.Api.GlobalPayEU.Properties.Settings.Default.button_process);
+                using (var process = new Process { StartInfo = startInfo })
+                    process.Start();
             }
             catch (Exception exc)
             {

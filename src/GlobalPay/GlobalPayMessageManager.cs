@@ -123,9 +123,9 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay
             return isSuccess;
         }
 
-        internal static bool Reversal(int sum, string orderId, string rrn, out string receipt, out string error_msg)
+        internal static bool Reversal(int sum, string orderId, string reversal_data, out string receipt, out string error_msg)
         {
-            var fields = new Dictionary<char, string> {{'B', sum.ToString()}, {'T', ReversalTransaction}, {'F', rrn}};
+            var fields = new Dictionary<char, string> {{'B', sum.ToString()}, {'T', ReversalTransaction}, {'F', reversal_data}};
 
             var isSuccess = ExecuteSafeTransaction(ReversalTransaction, orderId, fields, out var outFields, out _,
                 out error_msg);

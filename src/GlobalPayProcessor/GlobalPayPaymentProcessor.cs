@@ -82,8 +82,8 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPayProcessor
         {
             // Only the first point of sale is checked. An empty list or a missing session throws
             // NullReferenceException, which callers wrap as a failed payment.
-            var cashRegister = PluginContext.Operations.GetHostTerminalPointsOfSale().FirstOrDefault();
-            var cafeSession = PluginContext.Operations.TryGetCafeSessionByCashRegister(cashRegister.CashRegister);
+            var pointOfSale = PluginContext.Operations.GetHostTerminalPointsOfSale().FirstOrDefault();
+            var cafeSession = PluginContext.Operations.TryGetCafeSessionByCashRegister(pointOfSale.CashRegister);
             // The check is inclusive, so exactly 24 hours after opening already counts as
             // exceeded.
             if (DateTime.Now - cafeSession.OpenTime >= new TimeSpan(DurationInHours, 0, 0))

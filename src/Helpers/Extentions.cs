@@ -33,7 +33,7 @@ namespace Resto.Front.Api.GlobalPayEU.Helpers
         /// which point back to themselves can still be serialized.
         /// </summary>
         internal static void Debug(this ILog log, object data,
-            [CallerMemberName] string className = "",
+            [CallerMemberName] string memberName = "",
             [CallerLineNumber] long lineNumber = 0,
             [CallerFilePath] string filename = "")
         {
@@ -45,7 +45,7 @@ namespace Resto.Front.Api.GlobalPayEU.Helpers
                 ReferenceLoopHandling = ReferenceLoopHandling.Ignore
             };
             var serializedData = JsonConvert.SerializeObject(data, jsonSettings);
-            log.Info($"(DEBUG) {className} (file:{Path.GetFileName(filename)} , line {lineNumber}) ::\n{serializedData}");
+            log.Info($"(DEBUG) {memberName} (file:{Path.GetFileName(filename)} , line {lineNumber}) ::\n{serializedData}");
         }
 
         internal static void Debug(this ILog log, string text)

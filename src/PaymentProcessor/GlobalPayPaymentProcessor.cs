@@ -104,19 +104,19 @@ namespace Resto.Front.Api.GlobalPayEU.PaymentProcessor
             var slip = new XElement("doc");
             // Blank lines are dropped; the marker lines become a separator and a paper cut,
             // everything else is printed left aligned.
-            foreach (var v in receipt.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var line in receipt.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                if (v == "${SEPAR}")
+                if (line == "${SEPAR}")
                 {
                     slip.Add(new XElement("line", "*"));
                     continue;
                 }
-                if (v == "${PAGE}")
+                if (line == "${PAGE}")
                 {
                     slip.Add(new XElement("pagecut"));
                     continue;
                 }
-                slip.Add(new XElement("left", v));
+                slip.Add(new XElement("left", line));
             }
             printer.Print(new ReceiptSlip
             {
@@ -136,11 +136,11 @@ namespace Resto.Front.Api.GlobalPayEU.PaymentProcessor
             {
                 PluginContext.Log.Info("Emergency Return sum " + sum);
                 // Same truncating conversion to minor units as in Pay.
-                var s = (int)(sum * 100);
+                var sumint = (int)(sum * 100);
                 var data = context.GetRollbackData<Data>();
                 string receipt = null;
                 // Reversal needs the stored reversal_data of this exact payment.
-                var res = GlobalPayMessageManager.Reversal(s, data.reversal_data, out receipt, out var error);
+                var res = GlobalPayMessageManager.Reversal(sumint, data.reversal_data, out receipt, out var error);
                 if (receipt != null)
                 {
                     PrintReceipt(printer, receipt);
@@ -183,7 +183,7 @@ namespace Resto.Front.Api.GlobalPayEU.PaymentProcessor
             try
             {
                 PluginContext.Log.Info("Return sum " + sum);
-                var s = (int)(sum * 100);
+                var sumint = (int)(sum * 100);
                 // An empty field between two semicolons means the terminal gave no sequence
                 // number, so the cashier must type it.
                 if (data.cancellation_data.Contains(";;"))
@@ -205,7 +205,7 @@ namespace Resto.Front.Api.GlobalPayEU.PaymentProcessor
 
                 // Cancellation uses the stored cancellation_data and works for transactions that
                 // are not the last one.
-                var res = GlobalPayMessageManager.Cancel(s, data.cancellation_data, out receipt, out var error);
+                var res = GlobalPayMessageManager.Cancel(sumint, data.cancellation_data, out receipt, out var error);
                 if (receipt != null)
                 {
                     PrintReceipt(printer, receipt);
@@ -334,8 +334,8 @@ namespace Resto.Front.Api.GlobalPayEU.PaymentProcessor
         {
             // Assumes the host terminal has a point of sale and an open session for its cash
             // register; neither is null checked.
-            var pos = PluginContext.Operations.GetHostTerminalPointsOfSale().FirstOrDefault();
-            var session = PluginContext.Operations.TryGetCafeSessionByCashRegister(pos.CashRegister);
+            var pointOfSale = PluginContext.Operations.GetHostTerminalPointsOfSale().FirstOrDefault();
+            var session = PluginContext.Operations.TryGetCafeSessionByCashRegister(pointOfSale.CashRegister);
             // Uses local time; a shift opened exactly 24 hours ago already counts as exceeded.
             if ((DateTime.Now - session.OpenTime) >= new TimeSpan(DurationInHours, 0, 0))
             {

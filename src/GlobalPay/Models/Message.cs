@@ -189,14 +189,14 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay.Models
         public static Message FromBytes(byte[] data)
         {
             var message = new Message();
-            var str = JsonConvert.SerializeObject(System.Text.Encoding.GetEncoding(Settings.Default.encoding).GetString(data.ToArray()))
+            var pieces = JsonConvert.SerializeObject(System.Text.Encoding.GetEncoding(Settings.Default.encoding).GetString(data.ToArray()))
                 .Replace("\\u0002", "<STR>")
                 .Replace("\\u0003", "<STR>")
                 .Replace("\\u001c", $"<STR>")
                 .Split(new string[] { "<STR>" }, System.StringSplitOptions.RemoveEmptyEntries).ToList();
             // Serializing wraps the text in quotes, and pieces that hold only a quote are dropped;
             // a quote attached to a field stays part of its value.
-            str.RemoveAll(item => item == "\"");
+            pieces.RemoveAll(item => item == "\"");
 
             message.Header = new HeaderType();
             message.Body = new BodyType();
@@ -210,16 +210,16 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay.Models
             // The first piece is the header text, which is stored too, keyed by its first char.
             // Each value is read back without the JSON escapes added above, so CR LF, quotes and
             // backslashes arrive as the terminal sent them.
-            for (var i = 0; i < str.Count; i++)
+            for (var i = 0; i < pieces.Count; i++)
             {
                 // When a key repeats, the first value is kept and the later ones are only logged.
-                if (message.Body.Fields.TryGetValue(str[i][0], out var value))
+                if (message.Body.Fields.TryGetValue(pieces[i][0], out var value))
                 {
-                    PluginContext.Log.Warn($"Function is FromBytes:: Key {str[i][0]} had added");
+                    PluginContext.Log.Warn($"Function is FromBytes:: Key {pieces[i][0]} had added");
                 }
                 else
                 {
-                    message.Body.Fields.Add(str[i][0], System.Text.RegularExpressions.Regex.Unescape(str[i].Substring(1)));
+                    message.Body.Fields.Add(pieces[i][0], System.Text.RegularExpressions.Regex.Unescape(pieces[i].Substring(1)));
                 }
             }
 
