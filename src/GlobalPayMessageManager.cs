@@ -109,7 +109,6 @@ namespace Resto.Front.Api.GlobalPayEU {
                 while (DateTime.Now.Subtract(start).TotalMinutes < 3) {
                     // A frame ends with ETX; partial reads accumulate in list until the last byte
                     // is ETX.
-                    Byte high_bound = 0x03;
                     Byte[] buffer = new Byte[10000];
                     Int32 bytesRead = 0;
                     if (Settings.Default.ethernet) {
@@ -127,7 +126,7 @@ namespace Resto.Front.Api.GlobalPayEU {
 
                     if (bytesRead > 0) {
                         list.AddRange(buffer.Take(bytesRead));
-                        if (list.Last() == high_bound) {
+                        if (list.Last() == Message.ETX) {
                             PluginContext.Log.Info(GetString(list.ToArray()));
 
                             Message answer_message = Message.FromBytes(list.ToArray());
@@ -135,7 +134,7 @@ namespace Resto.Front.Api.GlobalPayEU {
                             // frame built from it carries the same timestamp.
                             answer_message.Header.DateTime = operationDateTime.Value;
 
-                            out_fields = answer_message.Body.Fields.Select(a => a).ToDictionary(a => a.Key, b => b.Value);
+                            out_fields = answer_message.Body.Fields.ToDictionary(a => a.Key, b => b.Value);
                             tid = answer_message.Header.TerminalId;
                             PluginContext.Log.InfoFormat("Terminal id {0}, Success {1}, ErrorCode {2}",
                                 answer_message.Header.TerminalId, answer_message.Success, answer_message.ErrorCode);
@@ -182,7 +181,7 @@ namespace Resto.Front.Api.GlobalPayEU {
                                 // its length is "0000" and its CRC is "A5A5".
                                 answer_message.Body.Fields.Clear();
                                 Byte[] fin_message_bytes = answer_message.GetBytes();
-                                PluginContext.Log.Info(GetString(fin_message_bytes.ToArray()));
+                                PluginContext.Log.Info(GetString(fin_message_bytes));
                                 if (Settings.Default.ethernet) {
                                     socket.Send(fin_message_bytes);
                                 } else {
@@ -226,10 +225,10 @@ namespace Resto.Front.Api.GlobalPayEU {
             String fin_str = String.Empty;
             foreach (Char c in str) {
                 switch (c) {
-                    case (Char)0x02: fin_str += "<STX>"; break;
-                    case (Char)0x03: fin_str += "<ETX>"; break;
-                    case (Char)0x1C: fin_str += "<FS>"; break;
-                    case (Char)0x20: fin_str += " "; break;
+                    case (Char)Message.STX: fin_str += "<STX>"; break;
+                    case (Char)Message.ETX: fin_str += "<ETX>"; break;
+                    case (Char)Message.FS: fin_str += "<FS>"; break;
+                    case (Char)Message.SPC: fin_str += " "; break;
                     default: fin_str += c; break;
                 }
             }

@@ -32,8 +32,7 @@ namespace Resto.Front.Api.GlobalPayEU
     {
 
         /// <summary>
-        /// Identifies this cash register to the terminal; the same literal is written into the 'X'
-        /// field in BodyType, so change both together.
+        /// Identifies this cash register to the terminal; BodyType writes it into the 'X' field.
         /// </summary>
         public const string EcrName = "Talrodex"; //екр назва
         /// <summary>

@@ -80,7 +80,7 @@ namespace Resto.Front.Api.GlobalPayEU
             //add TerminalId
             if (Header.TerminalId == null) {
                 // An unknown terminal id is sent as eight spaces to keep the header width fixed.
-                list.AddRange(new Byte[] { 0x20, 0x20, 0x20, 0x20, 0x20, 0x20, 0x20, 0x20 });
+                list.AddRange(new Byte[] { SPC, SPC, SPC, SPC, SPC, SPC, SPC, SPC });
             }
             else {
                 list.AddRange(Encoding.GetEncoding(Settings.Default.encoding).GetBytes(Header.TerminalId));
@@ -121,7 +121,7 @@ namespace Resto.Front.Api.GlobalPayEU
             // JSON-escapes the text so STX, ETX and FS become literal escape sequences that can be
             // split on; each remaining piece begins with its tag character, and its value is read
             // back without the escapes.
-            List<String> tags = JsonConvert.SerializeObject(Encoding.GetEncoding(Settings.Default.encoding).GetString(data.ToArray()))
+            List<String> tags = JsonConvert.SerializeObject(Encoding.GetEncoding(Settings.Default.encoding).GetString(data))
                 .Replace(@"\u0002", "<STR>")
                 .Replace(@"\u0003", "<STR>")
                 .Replace(@"\u001c", "<STR>")
@@ -132,15 +132,13 @@ namespace Resto.Front.Api.GlobalPayEU
 
             result.Header = new HeaderType();
             result.Body = new BodyType();
-            var new_message_bytes = data.ToArray().Skip(1).ToArray();
             // Skips STX and the four characters of protocol type and version; the next eight bytes
             // are the terminal id.
-            new_message_bytes = new_message_bytes.Skip(4).ToArray();
-            result.Header.TerminalId = Encoding.GetEncoding(Settings.Default.encoding).GetString(new_message_bytes.Take(8).ToArray());
+            result.Header.TerminalId = Encoding.GetEncoding(Settings.Default.encoding).GetString(data.Skip(5).Take(8).ToArray());
             
             for (Int32 i = 0; i < tags.Count; i++) {
                 // The first occurrence of a tag wins; later duplicates are only logged.
-                if (result.Body.Fields.TryGetValue(tags[i][0], out var val)) {
+                if (result.Body.Fields.TryGetValue(tags[i][0], out _)) {
                     PluginContext.Log.Warn($"Function is FromBytes:: Key {tags[i][0]} had added");
                     continue;
                 }
@@ -198,7 +196,7 @@ namespace Resto.Front.Api.GlobalPayEU
             private void SetIdentifiers() {
                 // Adds the ECR identification field unless the caller already supplied 'X'.
                 if (!Fields.ContainsKey('X'))
-                    Fields['X'] = "<GS>" + Properties.Settings.Default.ecrId + "<GS>Talrodex<GS>" + GlobalPayPlugin.EcrVersion + "<GS>13.14";
+                    Fields['X'] = "<GS>" + Properties.Settings.Default.ecrId + "<GS>" + GlobalPayPlugin.EcrName + "<GS>" + GlobalPayPlugin.EcrVersion + "<GS>" + GlobalPayPlugin.GpeEcrProtocolRevision;
             }
 
             public Dictionary<Char, String> Fields { get; set; }

@@ -187,7 +187,6 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay
                 while (DateTime.Now.Subtract(datetime).TotalSeconds < Properties.Settings.Default.timeOutSeconds)
                 {
                     //ищем в буфере ответ
-                    const byte etxByte = 3;
                     var bytesReceived = new byte[10000];
                     var count = 0;
                     if (Properties.Settings.Default.ethernet)
@@ -213,11 +212,11 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay
                     responseBytes.AddRange(bytesReceived.Take(count));
                     // The response is parsed only when the data gathered so far ends in ETX. Any
                     // partial frame keeps building up.
-                    if (responseBytes.Last() != etxByte) continue;
+                    if (responseBytes.Last() != Models.Message.ETX) continue;
                     PluginContext.Log.Info(GetString(responseBytes.ToArray()));
                     var response = Models.Message.FromBytes(responseBytes.ToArray());
                     response.Header.DateTime = operationDateTime;
-                    out_fields = response.Body.Fields.Select(x => x).ToDictionary(a => a.Key, b => b.Value);
+                    out_fields = response.Body.Fields.ToDictionary(a => a.Key, b => b.Value);
                     tid = response.Header.TerminalId;
 
                     PluginContext.Log.InfoFormat("Terminal id {0}, Success {1}, ErrorCode {2}", response.Header.TerminalId,
@@ -251,7 +250,7 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay
                     {
                         response.Body.Fields.Clear();
                         var ackBody = response.GetBytes();
-                        PluginContext.Log.Info(GetString(ackBody.ToArray()));
+                        PluginContext.Log.Info(GetString(ackBody));
 
                         if (Properties.Settings.Default.ethernet)
                         {
@@ -313,16 +312,16 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay
             {
                 switch (c)
                 {
-                    case (char)0x02:
+                    case (char)Models.Message.STX:
                         retStr += "<STX>";
                         break;
-                    case (char)0x03:
+                    case (char)Models.Message.ETX:
                         retStr += "<ETX>";
                         break;
-                    case (char)0x1C:
+                    case (char)Models.Message.FS:
                         retStr += "<FS>";
                         break;
-                    case (char)0x20:
+                    case (char)Models.Message.SPC:
                         retStr += " ";
                         break;
                     default:

@@ -173,8 +173,7 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPayProcessor
 
                 PluginContext.Log.Info("Pay sum " + sum);
                 int sumint = (int)(sum * 100);
-                GlobalPay.Models.Data rollbackData;
-                var result = GlobalPayMessageManager.Pay(sumint, order.Id.ToString(), out rollbackData, out var errorMessage);
+                var result = GlobalPayMessageManager.Pay(sumint, order.Id.ToString(), out var rollbackData, out var errorMessage);
 
                 // The receipt is printed before the result is checked, so a declined payment still
                 // prints its slip.

@@ -18,8 +18,7 @@ namespace Resto.Front.Api.GlobalPayEU.Helpers {
         }
         internal static TResponse TryDeserialize<TResponse>(this String jsonString) where TResponse : class {
             try {
-                Object resultObj = JsonConvert.DeserializeObject<TResponse>(jsonString);
-                return (TResponse)resultObj;
+                return JsonConvert.DeserializeObject<TResponse>(jsonString);
             }
             catch (Exception e) {
                 PluginContext.Log.Error("TryDeserialize :: " + e.Message, e);

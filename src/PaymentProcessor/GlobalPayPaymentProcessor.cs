@@ -138,9 +138,8 @@ namespace Resto.Front.Api.GlobalPayEU.PaymentProcessor
                 // Same truncating conversion to minor units as in Pay.
                 var sumint = (int)(sum * 100);
                 var data = context.GetRollbackData<Data>();
-                string receipt = null;
                 // Reversal needs the stored reversal_data of this exact payment.
-                var res = GlobalPayMessageManager.Reversal(sumint, data.reversal_data, out receipt, out var error);
+                var res = GlobalPayMessageManager.Reversal(sumint, data.reversal_data, out var receipt, out var error);
                 if (receipt != null)
                 {
                     PrintReceipt(printer, receipt);
@@ -201,11 +200,10 @@ namespace Resto.Front.Api.GlobalPayEU.PaymentProcessor
                     data.cancellation_data = data.cancellation_data.Replace(";;", $";{result.Number.ToString().PadLeft(9, '0')};");
                 }
 
-                string receipt = null;
 
                 // Cancellation uses the stored cancellation_data and works for transactions that
                 // are not the last one.
-                var res = GlobalPayMessageManager.Cancel(sumint, data.cancellation_data, out receipt, out var error);
+                var res = GlobalPayMessageManager.Cancel(sumint, data.cancellation_data, out var receipt, out var error);
                 if (receipt != null)
                 {
                     PrintReceipt(printer, receipt);
@@ -259,8 +257,7 @@ namespace Resto.Front.Api.GlobalPayEU.PaymentProcessor
                 {
                     throw new Exception("PaymentAdditionalData does't exist.");
                 }
-                var paymentData = paymentAdditionalData;
-                Extentions.Debug(PluginContext.Log, paymentData);
+                Extentions.Debug(PluginContext.Log, paymentAdditionalData);
 
                 // Only external items not yet processed externally are charged; otherwise the call
                 // does nothing.

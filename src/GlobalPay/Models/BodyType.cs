@@ -22,7 +22,7 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay.Models
         private void SetIdentifiers()
         {
             if (!Fields.ContainsKey('X')) // Identyfikator urządzenia
-                Fields['X'] = $"<GS>{Resto.Front.Api.GlobalPayEU.Properties.Settings.Default.ecrId}<GS>Talrodex<GS>{GlobalPayPlugin.EcrVersion}<GS>{GlobalPayPlugin.GpeEcrProtocolRevision}";            
+                Fields['X'] = $"<GS>{Resto.Front.Api.GlobalPayEU.Properties.Settings.Default.ecrId}<GS>{GlobalPayPlugin.EcrName}<GS>{GlobalPayPlugin.EcrVersion}<GS>{GlobalPayPlugin.GpeEcrProtocolRevision}";
         }
 
 

@@ -156,7 +156,7 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay.Models
             {
                 // The checksum is written as uppercase hex, padded to four digits; for example,
                 // 0x3F gives "003F".
-                byteList.AddRange(System.Text.Encoding.GetEncoding(encoding).GetBytes(Resto.Front.Api.GlobalPayEU.GlobalPay.Crc16.ComputeChecksum(bodyBytes.ToArray()).ToString("x2").ToUpper().PadLeft(4, '0')));
+                byteList.AddRange(System.Text.Encoding.GetEncoding(encoding).GetBytes(Crc16.ComputeChecksum(bodyBytes.ToArray()).ToString("x2").ToUpper().PadLeft(4, '0')));
             }
 
             byteList.AddRange(bodyBytes);
@@ -189,10 +189,10 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay.Models
         public static Message FromBytes(byte[] data)
         {
             var message = new Message();
-            var pieces = JsonConvert.SerializeObject(System.Text.Encoding.GetEncoding(Settings.Default.encoding).GetString(data.ToArray()))
+            var pieces = JsonConvert.SerializeObject(System.Text.Encoding.GetEncoding(Settings.Default.encoding).GetString(data))
                 .Replace("\\u0002", "<STR>")
                 .Replace("\\u0003", "<STR>")
-                .Replace("\\u001c", $"<STR>")
+                .Replace("\\u001c", "<STR>")
                 .Split(new string[] { "<STR>" }, System.StringSplitOptions.RemoveEmptyEntries).ToList();
             // Serializing wraps the text in quotes, and pieces that hold only a quote are dropped;
             // a quote attached to a field stays part of its value.
@@ -203,9 +203,7 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay.Models
 
             // Skipping STX and the four bytes of protocol type and version leaves the eight-byte
             // terminal ID at the front.
-            var tempData = data.Skip(1).ToArray();
-            tempData = tempData.Skip(4).ToArray();
-            message.Header.TerminalId = System.Text.Encoding.GetEncoding(Settings.Default.encoding).GetString(tempData.Take(8).ToArray());
+            message.Header.TerminalId = System.Text.Encoding.GetEncoding(Settings.Default.encoding).GetString(data.Skip(5).Take(8).ToArray());
 
             // The first piece is the header text, which is stored too, keyed by its first char.
             // Each value is read back without the JSON escapes added above, so CR LF, quotes and
@@ -213,7 +211,7 @@ namespace Resto.Front.Api.GlobalPayEU.GlobalPay.Models
             for (var i = 0; i < pieces.Count; i++)
             {
                 // When a key repeats, the first value is kept and the later ones are only logged.
-                if (message.Body.Fields.TryGetValue(pieces[i][0], out var value))
+                if (message.Body.Fields.TryGetValue(pieces[i][0], out _))
                 {
                     PluginContext.Log.Warn($"Function is FromBytes:: Key {pieces[i][0]} had added");
                 }
