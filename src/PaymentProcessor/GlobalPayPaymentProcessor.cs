@@ -200,7 +200,6 @@ namespace Resto.Front.Api.GlobalPayEU.PaymentProcessor
                     data.cancellation_data = data.cancellation_data.Replace(";;", $";{result.Number.ToString().PadLeft(9, '0')};");
                 }
 
-
                 // Cancellation uses the stored cancellation_data and works for transactions that
                 // are not the last one.
                 var res = GlobalPayMessageManager.Cancel(sumint, data.cancellation_data, out var receipt, out var error);
